@@ -1,0 +1,53 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Interfaces
+{
+	// Fdt container interface
+	[
+		ComImport,
+		TypeLibType((System.Int16)0x1040),
+		Guid("036D1487-387B-11D4-86E1-00E0987270B9")
+	]
+	public interface IFdtContainer
+	{
+		[DispId(1)]
+		[return: MarshalAs(UnmanagedType.VariantBool)]
+		bool SaveRequest([In,MarshalAs(UnmanagedType.BStr)] string systemTag);
+
+		[DispId(2)]
+		[return: MarshalAs(UnmanagedType.VariantBool)]
+		bool LockDataSet([In,MarshalAs(UnmanagedType.BStr)] string systemTag);
+
+		[DispId(3)]
+		[return: MarshalAs(UnmanagedType.VariantBool)]
+		bool UnlockDataSet([In,MarshalAs(UnmanagedType.BStr)] string systemTag);
+
+		[DispId(4)]
+		[return: MarshalAs(UnmanagedType.BStr)]
+		string GetXmlSchemaPath();
+	}
+
+	[
+		ComImport,
+		InterfaceType(ComInterfaceType.InterfaceIsIUnknown),
+		Guid("7FD52380-4E07-101B-AE2D-08002B2EC713"),
+		ComVisible(false) // Non existing in TypeLib
+	] 
+	public interface UCOMIPersistStreamInit : IPersist 
+	{
+		int IsDirty();
+		
+		void Load(
+			[In,MarshalAs(UnmanagedType.Interface)]  UCOMIStream pstm);
+		
+		void Save(
+			[In, MarshalAs(UnmanagedType.Interface)]  UCOMIStream pstm, 
+			[In, MarshalAs(UnmanagedType.Bool)]       bool fClearDirty);
+		
+		void GetSizeMax(
+			[MarshalAs(UnmanagedType.LPArray)] out long pcbSize);
+		
+		void InitNew();
+	}
+}
