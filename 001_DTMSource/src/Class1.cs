@@ -67,7 +67,7 @@ namespace DPPALinkDTM
 		private bool m_dialogEnabled ;
 
 
-		private DPPALinkCollection m_channelCollection;
+		private PrilaDex.ALVOVIKNetChannelCollection m_channelCollection;
 		private DPPALinkChannel m_channel;
 
 
@@ -100,7 +100,7 @@ namespace DPPALinkDTM
 			m_fdtActiveX = null;
 				
 			m_channel	= new DPPALinkChannel(this);
-			m_channelCollection	= new DPPALinkCollection() ;
+			m_channelCollection	= new PrilaDex.ALVOVIKNetChannelCollection() ;
 			m_channelCollection.AddChannel(m_channel);	
 											
 

@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Collections;
 
-namespace Interfaces
+namespace Jigfdt.Fdt100
 {
 	#region Interface: 036D1481-387B-11D4-86E1-00E0987270B9
 	[ComImport]
@@ -86,4 +86,93 @@ namespace Interfaces
 		IEnumerator GetEnumerator();
 	}
 	#endregion // End of Interface: E4F31A10-45BF-11D4-BBB3-0060080993FF
+
+	public interface IDtmParameter
+	{
+		string GetDeviceIdentificationInformation(string request, string protocolId);
+		string GetParameters(string parameterPath);
+		bool SetParameters(string parameterPath, string xmlDocument);
+	}
+
+	public interface IDtmActiveXInformation
+	{
+		string GetActiveXGuid(string functionCall);
+		string GetActiveXProgId(string functionCall);
+	}
+
+	public interface IFdtEvents
+	{
+		void OnChildParameterChanged(string systemTag);
+		void OnLockDataSet(string systemTag, string userName);
+		void OnParameterChanged(string systemTag, string parameter);
+		bool OnUnlockDataSet(string systemTag, string userName);
+	}
+
+	public interface IDtmEvents
+	{
+		void OnPreparedToRelease(string systemTag);
+		void OnPreparedToReleaseCommunication(string systemTag);
+		void OnParameterChanged(string systemTag, string parameter);
+		void OnApplicationClosed(string invokeId);
+		void OnScanResponse(string invokeId, string response);
+		void OnProgress(string systemTag, string title, short percent, bool show);
+		void OnErrorMessage(string systemTag, string errorMessage);
+	}
+
+	public interface IDtmEvents2
+	{
+	}
+
+	public interface IFdtActiveX
+	{
+		bool OpenActiveXControlRequest(string systemTag, string functionCall);
+		bool CloseActiveXControlRequest(string invokeId);
+	}
+
+	public interface IFdtActiveX2
+	{
+	}
+
+	public interface IFdtTopology
+	{
+		IDtm GetDtmForSystemTag(string systemTag);
+		bool ReleaseDtmForSystemTag(string systemTag);
+		string GetChildNodes(string systemTag, string channelPath);
+	}
+
+	public interface IFdtCommunication
+	{
+		void Abort(string fieldbusFrame);
+		bool ConnectRequest(IFdtCommunicationEvents callBack, string invokeId, string protocolId, string fieldbusFrame);
+		bool DisconnectRequest(string invokeId, string fieldbusFrame);
+		string GetSupportedProtocols();
+		bool SequenceBegin(string fieldbusFrame);
+		bool SequenceEnd(string fieldbusFrame);
+		bool SequenceStart(string fieldbusFrame);
+		bool TransactionRequest(string invokeId, string fieldbusFrame);
+	}
+
+	public interface IFdtCommunicationEvents
+	{
+		void OnAbort(string communicationReference);
+		void OnConnectResponse(string invokeId, string response);
+		void OnDisconnectResponse(string invokeId, string response);
+		void OnTransactionResponse(string invokeId, string response);
+	}
+
+	public interface IFdtChannel
+	{
+		string GetChannelParameters(string parameterPath, string protocolId);
+		string GetChannelPath();
+		bool SetChannelParameters(string parameterPath, string protocolId, string XmlDocument);
+	}
+
+	public interface IFdtChannelSubTopology
+	{
+		void OnAddChild(string childsystemTag);
+		void OnRemoveChild(string childsystemTag);
+		bool ScanRequest(string invokeId);
+		bool ValidateAddChild(string childsystemTag);
+		bool ValidateRemoveChild(string childsystemTag);
+	}
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace Interfaces
+namespace Jigfdt.Fdt100
 {
 	// Fdt container interface
 	[
@@ -27,6 +27,14 @@ namespace Interfaces
 		[return: MarshalAs(UnmanagedType.BStr)]
 		string GetXmlSchemaPath();
 	}
+}
+
+namespace Jigfdt.COMInterop
+{
+	public interface UCOMIPersist
+	{
+		void GetClassID(out Guid pClassID);
+	}
 
 	[
 		ComImport,
@@ -34,7 +42,7 @@ namespace Interfaces
 		Guid("7FD52380-4E07-101B-AE2D-08002B2EC713"),
 		ComVisible(false) // Non existing in TypeLib
 	] 
-	public interface UCOMIPersistStreamInit : IPersist 
+	public interface UCOMIPersistStreamInit : UCOMIPersist 
 	{
 		int IsDirty();
 		

@@ -12,21 +12,6 @@ using System.Reflection;
 
 namespace PrilaDex
 {
-    /// <summary>
-    /// Zustände der DTM
-    /// </summary>
-    public enum CommState : int
-    {
-        new_enabled = 0,
-        new_created,
-        existing_created,
-        configured,
-        communication_set,
-        released,
-        running,
-        up
-    }
-
     [Guid("4E3C8226-BF6B-4E46-B30B-F5C453960061")]
     [ProgId("PrilaDex")]
     [ClassInterface(ClassInterfaceType.None)]

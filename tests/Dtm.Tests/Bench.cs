@@ -1,0 +1,85 @@
+using System;
+using System.IO;
+using System.Xml;
+using FdtFrame;
+using Jigfdt.Fdt100;
+using Xunit;
+
+// the network file of the ALVOVIKNet stand-in is named by an environment variable of the process
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// What the tests share: the network of the driver stand-in, the DTMs in the frame stand-in, reading XML.
+/// </summary>
+static class Bench
+{
+	public const int Timeout = 10000;
+
+	/// <summary>
+	/// Writes the network that the ALVOVIKNet objects of DTMs created from now on read.
+	/// </summary>
+	public static void Network(params string[] lines)
+	{
+		string path = Path.Combine(Path.GetTempPath(), "alvoviknet-test-bus.txt");
+		File.WriteAllLines(path, lines);
+		Environment.SetEnvironmentVariable("ALVOVIKNET_BUS", path);
+	}
+
+	public static IDtm Create(string dtmName)
+	{
+		return dtmName == "PrilaDex" ? (IDtm)new PrilaDex.PrilaDex() : new DPPALinkDTM.DPPALinkDTM();
+	}
+
+	/// <summary>
+	/// A PrilaDex at the top of a new frame, connected to the station, and a DPPALinkDTM under its channel where linkAddress is given.
+	/// </summary>
+	public static Frame Connected(string station, out PrilaDex.PrilaDex prilaDex, string linkAddress, out DPPALinkDTM.DPPALinkDTM link)
+	{
+		Frame frame = new Frame();
+		prilaDex = new PrilaDex.PrilaDex();
+		frame.AddDtm("ALVOVIK Link", prilaDex, "", null);
+		prilaDex.Station = station;
+		Assert.True(prilaDex.SetCommunication(null));
+		link = null;
+		if (linkAddress != null)
+		{
+			link = new DPPALinkDTM.DPPALinkDTM();
+			frame.AddDtm("DP/PA Link", link, "", "ALVOVIK Link");
+			link.BusAddr = linkAddress;
+		}
+		return frame;
+	}
+
+	public static string FunctionCall(string functionId)
+	{
+		return "<FDT xmlns='x-schema:DTMFunctionCallSchema.xml' xmlns:func='x-schema:DTMFunctionsSchema.xml'><FDTFunctionCall func:functionId='" + functionId + "'/></FDT>";
+	}
+
+	/// <summary>
+	/// The nodes at the path, where x is the document's own namespace, fdt the FDT data types and dev the Profibus devices.
+	/// </summary>
+	public static XmlNodeList Select(string xml, string xpath)
+	{
+		XmlDocument doc = new XmlDocument();
+		doc.LoadXml(xml);
+		XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
+		nsmgr.AddNamespace("x", doc.DocumentElement.NamespaceURI);
+		nsmgr.AddNamespace("fdt", "x-schema:FDTDataTypesSchema.xml");
+		nsmgr.AddNamespace("dev", "x-schema:DTMProfibusDeviceSchema.xml");
+		return doc.SelectNodes(xpath, nsmgr);
+	}
+
+	/// <summary>
+	/// The values of the nodes at the path, between spaces; null where there is none.
+	/// </summary>
+	public static string Value(string xml, string xpath)
+	{
+		XmlNodeList nodes = Select(xml, xpath);
+		string[] values = new string[nodes.Count];
+		for (int i = 0; i < values.Length; i++)
+		{
+			values[i] = nodes[i].Value;
+		}
+		return values.Length == 0 ? null : string.Join(" ", values);
+	}
+}
