@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Xml;
 using FdtFrame;
 using Jigfdt.Fdt100;
@@ -45,9 +47,20 @@ static class Bench
 		{
 			link = new DPPALinkDTM.DPPALinkDTM();
 			frame.AddDtm("DP/PA Link", link, "", "ALVOVIK Link");
-			link.BusAddr = linkAddress;
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml(link.GetParameters("FDT"));
+			doc.DocumentElement["DtmDevice"]["BusInformation"]["MasterSlaveBus"].SetAttribute("busAddress", linkAddress);
+			link.SetParameters("FDT", doc.OuterXml);
 		}
 		return frame;
+	}
+
+	/// <summary>
+	/// A fieldbus frame of the Profibus DP/V1 communication schema around the request.
+	/// </summary>
+	public static string Frame(string request)
+	{
+		return "<FDT xmlns='x-schema:FDTProfibusDPV1CommunicationSchema.xml' xmlns:fdt='x-schema:FDTDataTypesSchema.xml'>" + request + "</FDT>";
 	}
 
 	public static string FunctionCall(string functionId)
@@ -81,5 +94,57 @@ static class Bench
 			values[i] = nodes[i].Value;
 		}
 		return values.Length == 0 ? null : string.Join(" ", values);
+	}
+}
+
+/// <summary>
+/// A child DTM's side of a communication channel: it records the answers, which arrive on other threads.
+/// </summary>
+class Child : IFdtCommunicationEvents
+{
+	public List<string> Answers = new List<string>();
+
+	/// <summary>
+	/// Waits for the answer with that number (from 1) and gives it.
+	/// </summary>
+	public string Answer(int number)
+	{
+		lock (this)
+		{
+			while (Answers.Count < number)
+			{
+				Assert.True(Monitor.Wait(this, Bench.Timeout), "no answer " + number);
+			}
+			return Answers[number - 1];
+		}
+	}
+
+	void Record(string answer)
+	{
+		lock (this)
+		{
+			Answers.Add(answer);
+			Monitor.PulseAll(this);
+		}
+	}
+
+	public void OnAbort(string communicationReference)
+	{
+		Record("abort " + communicationReference);
+	}
+
+	public void OnConnectResponse(string invokeId, string response)
+	{
+		Record(response);
+	}
+
+	public void OnDisconnectResponse(string invokeId, string response)
+	{
+		Record(response);
+	}
+
+	public void OnTransactionResponse(string invokeId, string response)
+	{
+		Record(response);
 	}
 }
