@@ -4,7 +4,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
+using System.Windows.Forms;
 using System.Xml;
 using Jigfdt.COMInterop;
 using Jigfdt.Fdt100;
@@ -33,6 +35,7 @@ namespace FdtFrame
 		public List<string> ClosedApplications = new List<string>();
 		public List<short> Progress = new List<short>();
 		public Dictionary<string, string> ScanResponses = new Dictionary<string, string>();
+		public Dictionary<string, Form> Windows = new Dictionary<string, Form>();
 
 		/// <summary>
 		/// Adds a new DTM under its system tag: at the top where parentTag is null, else on the parent's channel.
@@ -68,13 +71,14 @@ namespace FdtFrame
 				}
 			}
 
-			if (saved == null)
+			UCOMIPersistStreamInit persistence = dtm as UCOMIPersistStreamInit;
+			if (saved == null && persistence != null)
 			{
-				((UCOMIPersistStreamInit)dtm).InitNew();
+				persistence.InitNew();
 			}
-			else
+			else if (persistence != null)
 			{
-				((UCOMIPersistStreamInit)dtm).Load(saved);
+				persistence.Load(saved);
 			}
 			dtm.Environment(systemTag, this);
 			dtm.InitNew(deviceType);
@@ -200,14 +204,50 @@ namespace FdtFrame
 
 		#region IFdtActiveX
 
+		/// <summary>
+		/// Shows the control that the DTM maps the function to in a window: the control type of the DTM's assembly
+		/// that carries the DTM's ProgId (no COM activation here).
+		/// </summary>
 		public bool OpenActiveXControlRequest(string systemTag, string functionCall)
 		{
+			IDtm dtm = GetDtmForSystemTag(systemTag);
+			string progId = ((IDtmActiveXInformation)dtm).GetActiveXProgId(functionCall);
+			if (progId == "")
+			{
+				return false;
+			}
+			foreach (Type type in dtm.GetType().Assembly.GetTypes())
+			{
+				foreach (ProgIdAttribute attribute in type.GetCustomAttributes(typeof(ProgIdAttribute), false))
+				{
+					if (attribute.Value == progId)
+					{
+						string invokeId = Guid.NewGuid().ToString();
+						Control control = (Control)Activator.CreateInstance(type);
+						Form window = new Form();
+						window.Text = systemTag;
+						window.AutoSize = true;
+						window.Controls.Add(control);
+						window.FormClosed += delegate { Windows.Remove(invokeId); };
+						Windows[invokeId] = window;
+						((IDtmActiveXControl)control).Init(dtm, invokeId);
+						window.Show();
+						return true;
+					}
+				}
+			}
 			return false;
 		}
 
 		public bool CloseActiveXControlRequest(string invokeId)
 		{
-			return false;
+			Form window;
+			if (!Windows.TryGetValue(invokeId, out window))
+			{
+				return false;
+			}
+			window.Close();
+			return true;
 		}
 
 		#endregion

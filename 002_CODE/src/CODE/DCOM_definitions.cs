@@ -100,6 +100,11 @@ namespace Jigfdt.Fdt100
 		string GetActiveXProgId(string functionCall);
 	}
 
+	public interface IDtmActiveXControl
+	{
+		bool Init(IDtm dtm, string invokeId);
+	}
+
 	public interface IFdtEvents
 	{
 		void OnChildParameterChanged(string systemTag);
