@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Windows.Forms;
 using System.Xml;
 using Jigfdt.Fdt100;
@@ -12,11 +14,13 @@ namespace Example
 	class Program
 	{
 		static FdtFrame.Frame m_frame = new FdtFrame.Frame();
+		static List<string> m_systemTags = new List<string>();
 
 		static int Main(string[] args)
 		{
 			PrilaDex.PrilaDex prilaDex = new PrilaDex.PrilaDex();
 			m_frame.AddDtm("ALVOVIK Link", prilaDex, "", null);
+			m_systemTags.Add("ALVOVIK Link");
 
 			Console.WriteLine("ALVOVIKNet stations:");
 			foreach (string name in prilaDex.GetStations())
@@ -45,6 +49,7 @@ namespace Example
 				string busAddress = device.GetAttribute("busAddress");
 				DPPALinkDTM.DPPALinkDTM link = new DPPALinkDTM.DPPALinkDTM();
 				m_frame.AddDtm("DP/PA Link " + busAddress, link, "", "ALVOVIK Link");
+				m_systemTags.Add("DP/PA Link " + busAddress);
 
 				// apply the scan result as a frame does: the found bus address into the DTM's parameters
 				XmlDocument parameters = new XmlDocument();
@@ -55,7 +60,40 @@ namespace Example
 				Scan(link.Channel, "PA scan of the DP/PA Link at " + busAddress);
 			}
 
+			if (args.Length > 1)
+			{
+				foreach (string systemTag in m_systemTags)
+				{
+					Console.WriteLine("Function " + args[1] + " of " + systemTag + ": " + (m_frame.OpenActiveXControlRequest(systemTag, FunctionCall(args[1])) ? "opened" : "none"));
+				}
+				// the message loop, until every window is closed
+				foreach (Form window in m_frame.Windows.Values)
+				{
+					window.FormClosed += delegate
+					{
+						if (m_frame.Windows.Count == 0)
+						{
+							Application.ExitThread();
+						}
+					};
+				}
+				Application.Run();
+			}
 			return 0;
+		}
+
+		static string FunctionCall(string functionId)
+		{
+			StringWriter sw = new StringWriter();
+			XmlTextWriter writer = new XmlTextWriter(sw);
+			writer.WriteStartElement("FDT", "x-schema:DTMFunctionCallSchema.xml");
+			writer.WriteAttributeString("xmlns", "func", null, "x-schema:DTMFunctionsSchema.xml");
+			writer.WriteStartElement("FDTFunctionCall");
+			writer.WriteAttributeString("functionId", "x-schema:DTMFunctionsSchema.xml", functionId);
+			writer.WriteEndElement();
+			writer.WriteEndElement();
+			writer.Close();
+			return sw.ToString();
 		}
 
 		static XmlDocument Scan(IFdtChannelSubTopology channel, string invokeId)
