@@ -98,36 +98,43 @@ static class Bench
 }
 
 /// <summary>
-/// A child DTM's side of a communication channel: it records the answers, which arrive on other threads.
+/// What a test double is told, which arrives on other threads.
 /// </summary>
-class Child : IFdtCommunicationEvents
+class Log
 {
-	public List<string> Answers = new List<string>();
+	public List<string> Entries = new List<string>();
 
 	/// <summary>
-	/// Waits for the answer with that number (from 1) and gives it.
+	/// Waits for the entry with that number (from 1) and gives it.
 	/// </summary>
-	public string Answer(int number)
+	public string Entry(int number)
 	{
 		lock (this)
 		{
-			while (Answers.Count < number)
+			while (Entries.Count < number)
 			{
-				Assert.True(Monitor.Wait(this, Bench.Timeout), "no answer " + number);
+				Assert.True(Monitor.Wait(this, Bench.Timeout), "no entry " + number);
 			}
-			return Answers[number - 1];
+			return Entries[number - 1];
 		}
 	}
 
-	void Record(string answer)
+	protected string Record(string entry)
 	{
 		lock (this)
 		{
-			Answers.Add(answer);
+			Entries.Add(entry);
 			Monitor.PulseAll(this);
 		}
+		return entry;
 	}
+}
 
+/// <summary>
+/// A child DTM's side of a communication channel: it records the answers.
+/// </summary>
+class Child : Log, IFdtCommunicationEvents
+{
 	public void OnAbort(string communicationReference)
 	{
 		Record("abort " + communicationReference);
@@ -147,4 +154,38 @@ class Child : IFdtCommunicationEvents
 	{
 		Record(response);
 	}
+}
+
+/// <summary>
+/// Stands between a DTM and the channel it communicates through: it passes the requests on and records them.
+/// </summary>
+class Recorder : Log, IFdtCommunication
+{
+	IFdtCommunication m_channel;
+
+	public Recorder(IFdtCommunication channel)
+	{
+		m_channel = channel;
+	}
+
+	public bool ConnectRequest(IFdtCommunicationEvents callBack, string invokeId, string protocolId, string fieldbusFrame)
+	{
+		return m_channel.ConnectRequest(callBack, invokeId, protocolId, Record(fieldbusFrame));
+	}
+
+	public bool TransactionRequest(string invokeId, string fieldbusFrame)
+	{
+		return m_channel.TransactionRequest(invokeId, Record(fieldbusFrame));
+	}
+
+	public bool DisconnectRequest(string invokeId, string fieldbusFrame)
+	{
+		return m_channel.DisconnectRequest(invokeId, Record(fieldbusFrame));
+	}
+
+	public void Abort(string fieldbusFrame) { m_channel.Abort(Record(fieldbusFrame)); }
+	public string GetSupportedProtocols() { return m_channel.GetSupportedProtocols(); }
+	public bool SequenceBegin(string fieldbusFrame) { return m_channel.SequenceBegin(fieldbusFrame); }
+	public bool SequenceEnd(string fieldbusFrame) { return m_channel.SequenceEnd(fieldbusFrame); }
+	public bool SequenceStart(string fieldbusFrame) { return m_channel.SequenceStart(fieldbusFrame); }
 }

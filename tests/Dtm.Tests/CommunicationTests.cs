@@ -52,7 +52,7 @@ public class CommunicationTests
 	static string Connect(IFdtCommunication channel, Child child, string busAddress)
 	{
 		Assert.True(channel.ConnectRequest(child, "c", DPV1, Bench.Frame("<ConnectRequest api='0' busAddress='" + busAddress + "'/>")));
-		return child.Answer(1);
+		return child.Entry(1);
 	}
 
 	static string Read(string reference)
@@ -78,20 +78,20 @@ public class CommunicationTests
 		Assert.NotEmpty(reference);
 
 		Assert.True(channel.TransactionRequest("r", Bench.Frame("<ReadRequest slot='1' index='2' communicationReference='" + reference + "'/>")));
-		Assert.Equal("0A0B0C", Bench.Value(m_child.Answer(2), "/x:FDT/x:ReadResponse/fdt:CommunicationData/@byteArray"));
+		Assert.Equal("0A0B0C", Bench.Value(m_child.Entry(2), "/x:FDT/x:ReadResponse/fdt:CommunicationData/@byteArray"));
 
 		Assert.True(channel.TransactionRequest("w", Bench.Frame("<WriteRequest slot='1' index='2' communicationReference='" + reference + "'><fdt:CommunicationData byteArray='0D0E'/></WriteRequest>")));
-		Assert.Equal("00", Bench.Value(m_child.Answer(3), "/x:FDT/x:WriteResponse/@errorCode"));
+		Assert.Equal("00", Bench.Value(m_child.Entry(3), "/x:FDT/x:WriteResponse/@errorCode"));
 		channel.TransactionRequest("r", Bench.Frame("<ReadRequest slot='1' index='2' communicationReference='" + reference + "'/>"));
-		Assert.Equal("0D0E", Bench.Value(m_child.Answer(4), "/x:FDT/x:ReadResponse/fdt:CommunicationData/@byteArray"));
+		Assert.Equal("0D0E", Bench.Value(m_child.Entry(4), "/x:FDT/x:ReadResponse/fdt:CommunicationData/@byteArray"));
 
 		Assert.True(channel.DisconnectRequest("d", Disconnect(reference, "9")));
-		Assert.Equal("9", Bench.Value(m_child.Answer(5), "/x:FDT/x:DisconnectResponse/@busAddress"));
+		Assert.Equal("9", Bench.Value(m_child.Entry(5), "/x:FDT/x:DisconnectResponse/@busAddress"));
 
 		Child aborted = new Child();
 		reference = Reference(Connect(channel, aborted, "9"));
 		channel.Abort(Bench.Frame("<Abort communicationReference='" + reference + "'/>"));
-		Assert.Equal("abort " + reference, aborted.Answer(2));
+		Assert.Equal("abort " + reference, aborted.Entry(2));
 	}
 
 	[Fact]
@@ -106,7 +106,7 @@ public class CommunicationTests
 		Assert.False(channel.DisconnectRequest("d", Disconnect(reference, "5")));
 
 		channel.TransactionRequest("r", Read(reference));
-		Assert.Equal("80B000", Bench.Value(m_child.Answer(2), "/x:FDT/x:ReadResponse/@errorCode"));
+		Assert.Equal("80B000", Bench.Value(m_child.Entry(2), "/x:FDT/x:ReadResponse/@errorCode"));
 
 		Child absent = new Child();
 		Assert.Equal("abort", Bench.Value(Connect(channel, absent, "20"), "/x:FDT/fdt:CommunicationError/@communicationError"));
@@ -115,27 +115,40 @@ public class CommunicationTests
 	[Fact]
 	public void PAScanThroughTheLinkFindsEachPAStationWithItsIdent()
 	{
+		Recorder prilaDex = new Recorder(m_prilaDex.Channel);
+		m_link.SetCommunication(prilaDex);
+
 		string scan = Scan(m_link.Channel);
 
 		Assert.Equal("10 11", Bench.Value(scan, "/x:TopologyScan/dev:ProfibusDevice/@busAddress"));
 		Assert.Equal("1793 1794", Bench.Value(scan, "/x:TopologyScan/dev:ProfibusDevice/@fdt:deviceTypeId"));
 		Assert.Equal(100, m_frame.Progress[m_frame.Progress.Count - 1]);
+		Assert.Equal("5", Bench.Value(prilaDex.Entry(1), "/x:FDT/x:ConnectRequest/@busAddress"));
+		Assert.Equal("231", Bench.Value(prilaDex.Entry(2), "/x:FDT/x:ReadRequest/@index"));
+		Assert.Equal("10", Bench.Value(prilaDex.Entry(3), "/x:FDT/x:ReadRequest/@index"));
+		Assert.Equal("11", Bench.Value(prilaDex.Entry(4), "/x:FDT/x:ReadRequest/@index"));
+		Assert.Equal("5", Bench.Value(prilaDex.Entry(5), "/x:FDT/x:DisconnectRequest/@busAddress"));
 	}
 
 	[Fact]
 	public void PADeviceCommunicatesThroughTheLink()
 	{
+		Recorder prilaDex = new Recorder(m_prilaDex.Channel);
+		m_link.SetCommunication(prilaDex);
 		IFdtCommunication channel = m_link.Channel;
 		Assert.False(channel.ConnectRequest(m_child, "c", "036D1498-387B-11D4-86E1-00E0987270B9", Bench.Frame("<ConnectRequest api='0' busAddress='10'/>")));
 		string response = Connect(channel, m_child, "10");
 		Assert.Equal("10", Bench.Value(response, "/x:FDT/x:ConnectResponse/@busAddress"));
+		Assert.Equal("5", Bench.Value(prilaDex.Entry(1), "/x:FDT/x:ConnectRequest/@busAddress"));
+		Assert.Equal("0000000000000A", Bench.Value(prilaDex.Entry(1), "/x:FDT/x:ConnectRequest/x:destNetworkAddress/x:NetworkAddress/@networkMACAddress"));
 		string reference = Reference(response);
 
 		Assert.True(channel.TransactionRequest("r", Read(reference)));
-		Assert.Equal("1122", Bench.Value(m_child.Answer(2), "/x:FDT/x:ReadResponse/fdt:CommunicationData/@byteArray"));
+		Assert.Equal("1122", Bench.Value(m_child.Entry(2), "/x:FDT/x:ReadResponse/fdt:CommunicationData/@byteArray"));
 
 		Assert.False(channel.DisconnectRequest("d", Disconnect(reference, "5")));
 		Assert.True(channel.DisconnectRequest("d", Disconnect(reference, "10")));
-		Assert.Equal(reference, Bench.Value(m_child.Answer(3), "/x:FDT/x:DisconnectResponse/@communicationReference"));
+		Assert.Equal("5", Bench.Value(prilaDex.Entry(3), "/x:FDT/x:DisconnectRequest/@busAddress"));
+		Assert.Equal(reference, Bench.Value(m_child.Entry(3), "/x:FDT/x:DisconnectResponse/@communicationReference"));
 	}
 }
