@@ -53,7 +53,7 @@ namespace ALVOVIKNet
 		{
 			lock (this)
 			{
-				if (!m_bus.m_stations.Contains(device))
+				if (!m_bus.Stations.Contains(device))
 				{
 					throw new COMException("no ALVOVIKNet station " + device, E_FAIL);
 				}

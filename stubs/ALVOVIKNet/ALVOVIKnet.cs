@@ -17,7 +17,7 @@ namespace ALVOVIKNet
 
 		public void NextStation(ref string pVal)
 		{
-			pVal = m_next < m_bus.m_stations.Count ? m_bus.m_stations[m_next++] : "";
+			pVal = m_next < m_bus.Stations.Count ? m_bus.Stations[m_next++] : "";
 		}
 
 		public void Connect(string Station, int MPIAdr) { throw new NotSupportedException(); }

@@ -12,7 +12,7 @@ namespace ALVOVIKNet
 	/// </summary>
 	internal class Bus
 	{
-		public List<string> m_stations = new List<string>();
+		public List<string> Stations = new List<string>();
 		Dictionary<string, int> m_idents = new Dictionary<string, int>();
 		Dictionary<string, byte[]> m_records = new Dictionary<string, byte[]>();
 
@@ -36,7 +36,7 @@ namespace ALVOVIKNet
 				{
 					case "station":
 						station = line.Substring(7).Trim();
-						m_stations.Add(station);
+						Stations.Add(station);
 						break;
 					case "slave":
 						m_idents[station + "/" + Convert.ToInt32(word[1])] = Convert.ToInt32(word[2], 16);
