@@ -392,6 +392,7 @@ namespace DPPALinkDTM
 			{
 				m_dtmEvents = (IDtmEvents)container;
 				m_fdtActiveX = (IFdtActiveX)container;
+				m_fdtTopology= (IFdtTopology)container;
 
 				m_dtmEvents2= (IDtmEvents2)container;
 				m_fdtActiveX2= (IFdtActiveX2)container;

@@ -163,6 +163,11 @@ class Recorder : Log, IFdtCommunication
 {
 	IFdtCommunication m_channel;
 
+	/// <summary>
+	/// Answers each connect request with an abort, before the channel is asked.
+	/// </summary>
+	public bool AbortsConnect;
+
 	public Recorder(IFdtCommunication channel)
 	{
 		m_channel = channel;
@@ -170,6 +175,12 @@ class Recorder : Log, IFdtCommunication
 
 	public bool ConnectRequest(IFdtCommunicationEvents callBack, string invokeId, string protocolId, string fieldbusFrame)
 	{
+		if (AbortsConnect)
+		{
+			Record(fieldbusFrame);
+			callBack.OnAbort("");
+			return true;
+		}
 		return m_channel.ConnectRequest(callBack, invokeId, protocolId, Record(fieldbusFrame));
 	}
 

@@ -131,6 +131,17 @@ public class CommunicationTests
 	}
 
 	[Fact]
+	public void PAScanAbortedBeforeTheConnectionAnswersEndsEmptyAndDisconnects()
+	{
+		Recorder prilaDex = new Recorder(m_prilaDex.Channel);
+		prilaDex.AbortsConnect = true;
+		m_link.SetCommunication(prilaDex);
+
+		Assert.Null(Bench.Value(Scan(m_link.Channel), "/x:TopologyScan/dev:ProfibusDevice/@busAddress"));
+		Assert.Equal("5", Bench.Value(prilaDex.Entry(2), "/x:FDT/x:DisconnectRequest/@busAddress"));
+	}
+
+	[Fact]
 	public void PADeviceCommunicatesThroughTheLink()
 	{
 		Recorder prilaDex = new Recorder(m_prilaDex.Channel);

@@ -118,6 +118,21 @@ public class DtmTests
 		Assert.Equal("036D1499-387B-11D4-86E1-00E0987270B9", Bench.Value(((IFdtCommunication)channel).GetSupportedProtocols(), "/x:FDT/fdt:BusCategories/fdt:BusCategory/@busCategory"));
 	}
 
+	[Fact]
+	public void Environment2HandsTheDtmsTheFramesTopologyAndTheDriver()
+	{
+		Bench.Network("station S1");
+		PrilaDex.PrilaDex prilaDex = new PrilaDex.PrilaDex();
+		DPPALinkDTM.DPPALinkDTM link = new DPPALinkDTM.DPPALinkDTM();
+
+		Assert.True(prilaDex.Environment2("Tag1", m_frame, ""));
+		Assert.True(link.Environment2("Tag2", m_frame, ""));
+
+		Assert.Empty(prilaDex.GetChildNodes());
+		Assert.Empty(link.GetChildNodes());
+		Assert.Equal(new object[] { "S1" }, prilaDex.GetStations().ToArray());
+	}
+
 	[Theory]
 	[InlineData("PrilaDex")]
 	[InlineData("DPPALinkDTM")]

@@ -175,6 +175,7 @@ namespace DPPALinkDTM
 			if(comm!=null)
 			{
 				comm.Abort(fieldbusFrame);
+				m_childComm.Remove(comm);
 			}
 		}
 
@@ -199,8 +200,13 @@ namespace DPPALinkDTM
 			// Save the instance in the ArrayList
 			m_childComm.Add(commPA);
 			
-			// Call the communication service
-			return commPA.ConnectRequest(callBack, invokeId, protocolId, fieldbusFrame);
+			// Call the communication service, and forget the instance where it refuses
+			if (commPA.ConnectRequest(callBack, invokeId, protocolId, fieldbusFrame))
+			{
+				return true;
+			}
+			m_childComm.Remove(commPA);
+			return false;
 		}
 
 		/// <summary>
@@ -229,6 +235,7 @@ namespace DPPALinkDTM
 				return false;
 			}
 
+			m_childComm.Remove(comm);
 			return comm.DisconnectRequest(invokeId, fieldbusFrame);
 		}
 

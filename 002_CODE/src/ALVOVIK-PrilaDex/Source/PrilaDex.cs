@@ -309,12 +309,15 @@ namespace PrilaDex
                 // Interfaces auf Container anfordern
                 m_dtmEvents = (IDtmEvents)container;
                 m_fdtActiveX = (IFdtActiveX)container;
+                m_fdtTopology = (IFdtTopology)container;
                 m_dtmEvents2 = (IDtmEvents2)container;
                 m_fdtActiveX2 = (IFdtActiveX2)container;
             }
             catch
             {
             }
+
+            m_ibhnetComm = new ALVOVIKNetCommunication();
 
             m_commState = CommState.new_enabled;
 

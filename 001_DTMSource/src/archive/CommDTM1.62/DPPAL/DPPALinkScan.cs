@@ -115,7 +115,8 @@ namespace DPPALinkDTM
                     m_communicationReference   = xn.Attributes["communicationReference"].Value;
 
                     // read livelist (slot 0, index 231)
-                    Dpv1Read(0, 231); 
+                    if (!Dpv1Read(0, 231))
+                        ScanFinished();
                 }
                 else
                     ScanFinished();
@@ -194,7 +195,10 @@ namespace DPPALinkDTM
         void ScanNextStation()
         {
             if (m_actStation < m_livelist.GetLength(0))
-                Dpv1Read(0, m_livelist[m_actStation]);
+            {
+                if (!Dpv1Read(0, m_livelist[m_actStation]))
+                    ScanFinished();
+            }
             else
                 ScanFinished();
         }
@@ -202,6 +206,11 @@ namespace DPPALinkDTM
 
         void ScanFinished()
         {
+            if (m_w.WriteState == WriteState.Start)
+            {
+                // aborted before the connect response: an empty scan
+                m_w.WriteStartElement("TopologyScan", "x-schema:DTMTopologyScanSchema.xml");
+            }
             m_w.WriteEndElement();
             m_w.Close();
             m_sw.Flush();
