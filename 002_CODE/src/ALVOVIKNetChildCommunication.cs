@@ -317,13 +317,19 @@ namespace PrilaDex
 
 		public bool ReadRequest(String invokeId, int slot, int index)
 		{
-			m_invokeId = invokeId;
-			m_slot = slot;
-			m_index = index;
-
 			try
 			{
-				Thread readThread = new Thread(new ThreadStart(this.ReadReqAsync));
+				// the worker takes the request into the fields once the previous transaction is done with them
+				Thread readThread = new Thread(delegate()
+				{
+					lock (this)
+					{
+						m_invokeId = invokeId;
+						m_slot = slot;
+						m_index = index;
+						ReadReqAsync();
+					}
+				});
 
 				readThread.Start();
 			}
@@ -408,14 +414,20 @@ namespace PrilaDex
 
 		public bool WriteRequest(String invokeId, int slot, int index, byte[] data)
 		{
-			m_invokeId = invokeId;
-			m_slot = slot;
-			m_index = index;
-			m_data = data;
-
 			try
 			{
-				Thread writeThread = new Thread(new ThreadStart(this.WriteReqAsync));
+				// the worker takes the request into the fields once the previous transaction is done with them
+				Thread writeThread = new Thread(delegate()
+				{
+					lock (this)
+					{
+						m_invokeId = invokeId;
+						m_slot = slot;
+						m_index = index;
+						m_data = data;
+						WriteReqAsync();
+					}
+				});
 
 				writeThread.Start();
 			}

@@ -95,6 +95,24 @@ public class CommunicationTests
 	}
 
 	[Fact]
+	public void DPV1ReadsInARowAreEachAnsweredForTheirOwnRecord()
+	{
+		IFdtCommunication channel = m_prilaDex.Channel;
+		string reference = Reference(Connect(channel, m_child, "9"));
+
+		// the second read is asked for while the driver is still busy with the first
+		lock (m_prilaDex.Comm.ibhnetpcom)
+		{
+			Assert.True(channel.TransactionRequest("r1", Bench.Frame("<ReadRequest slot='1' index='2' communicationReference='" + reference + "'/>")));
+			Assert.True(channel.TransactionRequest("r2", Read(reference)));
+		}
+
+		string[] indexes = { Bench.Value(m_child.Entry(2), "/x:FDT/x:ReadResponse/@index"), Bench.Value(m_child.Entry(3), "/x:FDT/x:ReadResponse/@index") };
+		System.Array.Sort(indexes);
+		Assert.Equal(new[] { "10", "2" }, indexes);
+	}
+
+	[Fact]
 	public void DPV1ThroughPrilaDexRefusesOrAnswersErrors()
 	{
 		IFdtCommunication channel = m_prilaDex.Channel;
