@@ -23,7 +23,7 @@ using System.Runtime.InteropServices;
 		void MPI_ConnRequest(int Handle, int MPIAddress);
 
 		[DispId(0x00000007)]
-		void MPI_LifeList(int Handle, [MarshalAs(UnmanagedType.SafeArray, SafeArraySubType=VarEnum.VT_ARRAY | VarEnum.VT_BYREF)] ref byte[] lifeList);
+		void MPI_LifeList(int Handle, [MarshalAs(UnmanagedType.SafeArray, SafeArraySubType=VarEnum.VT_UI1)] ref byte[] lifeList);
 
 		[DispId(0x00000002)]
 		void MPI_open(string device, ref int Handle);

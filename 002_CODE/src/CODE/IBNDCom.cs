@@ -338,7 +338,7 @@ namespace PrilaDex
 		void GetMasterDiag(Int32 Handle, Int32 DPAddress, Int32 DiagNo, Array data, ref Int32 Len, ref Int32 Error);
 
 		[DispId(2)]
-		void GetSlaveDiag(Int32 Handle, Int32 DPAddress, [MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = System.Runtime.InteropServices.VarEnum.VT_ARRAY | System.Runtime.InteropServices.VarEnum.VT_BYREF)]ref byte[] data, ref Int32 Len, ref Int32 Error);
+		void GetSlaveDiag(Int32 Handle, Int32 DPAddress, [MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = System.Runtime.InteropServices.VarEnum.VT_UI1)]ref byte[] data, ref Int32 Len, ref Int32 Error);
 
 		[DispId(3)]
 		void MasterMasterComm(Int32 Handle, Int32 DPAddress, Array SendData, Int32 SendLen, Array RcvData, ref Int32 RcvLen, ref Int32 Error);
@@ -380,13 +380,13 @@ namespace PrilaDex
 		void GetBusparameterDP(Int32 Handle, Array Busparameter, ref Int32 Len, ref Int32 Error);
 
 		[DispId(16)]
-		void DPV1Read(Int32 Handle, Int32 Slot, Int32 Index, Int32 Length, [MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = System.Runtime.InteropServices.VarEnum.VT_ARRAY | System.Runtime.InteropServices.VarEnum.VT_BYREF)]ref byte[] data, ref Int32 Response, ref Int32 Error);
+		void DPV1Read(Int32 Handle, Int32 Slot, Int32 Index, Int32 Length, [MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = System.Runtime.InteropServices.VarEnum.VT_UI1)]ref byte[] data, ref Int32 Response, ref Int32 Error);
 
 		[DispId(17)]
-		void DPV1Write(Int32 Handle, Int32 Slot, Int32 Index, Int32 Length, [In, MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = System.Runtime.InteropServices.VarEnum.VT_ARRAY | System.Runtime.InteropServices.VarEnum.VT_BYREF)]byte[] data, ref Int32 Response, ref Int32 Error);
+		void DPV1Write(Int32 Handle, Int32 Slot, Int32 Index, Int32 Length, [In, MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = System.Runtime.InteropServices.VarEnum.VT_UI1)]byte[] data, ref Int32 Response, ref Int32 Error);
 
 		[DispId(18)]
-		void DPV1Initiate(Int32 Handle, Int32 DPAddress, Int32 Len, [In, Out, MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = System.Runtime.InteropServices.VarEnum.VT_ARRAY | System.Runtime.InteropServices.VarEnum.VT_BYREF)]ref byte[] data, ref Int32 Error);
+		void DPV1Initiate(Int32 Handle, Int32 DPAddress, Int32 Len, [In, Out, MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = System.Runtime.InteropServices.VarEnum.VT_UI1)]ref byte[] data, ref Int32 Error);
 
 		[DispId(19)]
 		void Data_Exchange(Int32 Handle, Int32 DPAddress, Int32 Flags, Array SendData, Int32 SendLen, Array RcvData, ref Int32 RcvLen, ref Int32 Error);

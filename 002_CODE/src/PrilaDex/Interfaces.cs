@@ -44,6 +44,9 @@ namespace Jigfdt.COMInterop
 	] 
 	public interface UCOMIPersistStreamInit : UCOMIPersist 
 	{
+		// declared again: a COM interface gets no vtable slot for the members it inherits
+		new void GetClassID(out Guid pClassID);
+
 		int IsDirty();
 		
 		void Load(
@@ -54,7 +57,7 @@ namespace Jigfdt.COMInterop
 			[In, MarshalAs(UnmanagedType.Bool)]       bool fClearDirty);
 		
 		void GetSizeMax(
-			[MarshalAs(UnmanagedType.LPArray)] out long pcbSize);
+			out long pcbSize);
 		
 		void InitNew();
 	}
