@@ -52,6 +52,7 @@ namespace PrilaDex
 			{
 				int DTMerrorCodeLen = (int)hklm.GetValue("DTMerrorCodeLen", 2);
 				m_defaultError = new string('0', DTMerrorCodeLen);
+				hklm.Close();
 			}
 			else
 			{

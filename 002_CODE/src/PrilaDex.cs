@@ -176,7 +176,12 @@ namespace PrilaDex
 			ALVOVIKNetChildCommunication comm = new ALVOVIKNetChildCommunication(m_parent.Comm, m_parent.Station);
 
 			m_childComm.Add(comm);
-			return comm.ConnectRequest(callBack, invokeId, protocolId, fieldbusFrame);
+			if (comm.ConnectRequest(callBack, invokeId, protocolId, fieldbusFrame))
+			{
+				return true;
+			}
+			m_childComm.Remove(comm);
+			return false;
 		}
 
 		public bool DisconnectRequest(string invokeId, string fieldbusFrame)
@@ -211,6 +216,7 @@ namespace PrilaDex
 				return false;
 			}
 
+			m_childComm.Remove(comm);
 			return comm.DisconnectRequest(invokeId, api);
 		}
 
@@ -406,6 +412,10 @@ namespace PrilaDex
 			}
 			catch (System.Runtime.InteropServices.COMException)
 			{
+				if (handle != 0)
+				{
+					m_Comm.ibhnetpcom.MPI_close(handle);
+				}
 				m_parent.OnProgress("Scanning...", (short)100, true);
 			}
 
