@@ -66,7 +66,7 @@ namespace Example
 				{
 					Console.WriteLine("Function " + args[1] + " of " + systemTag + ": " + (m_frame.OpenActiveXControlRequest(systemTag, FunctionCall(args[1])) ? "opened" : "none"));
 				}
-				// the message loop, until every window is closed
+				// the message loop, until every window is closed (none where no window opened)
 				foreach (Form window in m_frame.Windows.Values)
 				{
 					window.FormClosed += delegate
@@ -77,7 +77,10 @@ namespace Example
 						}
 					};
 				}
-				Application.Run();
+				if (m_frame.Windows.Count > 0)
+				{
+					Application.Run();
+				}
 			}
 			return 0;
 		}
