@@ -6,7 +6,7 @@ namespace Jigfdt.Fdt100
 	// Fdt container interface
 	[
 		ComImport,
-		TypeLibType((System.Int16)0x1040),
+		TypeLibType(0x1040),
 		Guid("036D1487-387B-11D4-86E1-00E0987270B9")
 	]
 	public interface IFdtContainer

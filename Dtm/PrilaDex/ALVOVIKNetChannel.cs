@@ -416,7 +416,7 @@ namespace PrilaDex
 				{
 					m_Comm.ibhnetpcom.MPI_close(handle);
 				}
-				m_parent.OnProgress("Scanning...", (short)100, true);
+				m_parent.OnProgress("Scanning...", 100, true);
 			}
 
 			HWriter.WriteEndElement();

@@ -46,13 +46,12 @@ namespace PrilaDex
 			m_communicationReference = "";
 			m_systemTag = "";
 
-			RegistryKey hklm = Registry.LocalMachine;
-			hklm = hklm.OpenSubKey(@"SOFTWARE\ALVOVIK belsara GmbH\ALVOVIKNet");
-			if (hklm != null)
+			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ALVOVIK belsara GmbH\ALVOVIKNet");
+			if (key != null)
 			{
-				int DTMerrorCodeLen = (int)hklm.GetValue("DTMerrorCodeLen", 2);
+				int DTMerrorCodeLen = (int)key.GetValue("DTMerrorCodeLen", 2);
 				m_defaultError = new string('0', DTMerrorCodeLen);
-				hklm.Close();
+				key.Close();
 			}
 			else
 			{
@@ -177,39 +176,39 @@ namespace PrilaDex
 			m_communicationReference = System.Guid.NewGuid().ToString();
 
 			List<byte> byteList = new List<byte>();
-			byteList.Add((byte)0x57);
-			byteList.Add((byte)0x0);
-			byteList.Add((byte)0);
-			byteList.Add((byte)0);
-			byteList.Add((byte)0);
-			byteList.Add((byte)0x64);
-			byteList.Add((byte)0x03);
-			byteList.Add((byte)0x81);
-			byteList.Add((byte)0);
-			byteList.Add((byte)0x01);
-			byteList.Add((byte)0x80);
-			byteList.Add((byte)0);
+			byteList.Add(0x57);
+			byteList.Add(0x0);
+			byteList.Add(0);
+			byteList.Add(0);
+			byteList.Add(0);
+			byteList.Add(0x64);
+			byteList.Add(0x03);
+			byteList.Add(0x81);
+			byteList.Add(0);
+			byteList.Add(0x01);
+			byteList.Add(0x80);
+			byteList.Add(0);
 
 			if (srcMACValid)
 			{
-				byteList.Add((byte)1);
+				byteList.Add(1);
 				byteList.Add((byte)(srcMacAddr.Length / 2 + 2));
 			}
 			else
 			{
-				byteList.Add((byte)0);
-				byteList.Add((byte)2);
+				byteList.Add(0);
+				byteList.Add(2);
 			}
 
 			if (destMACValid)
 			{
-				byteList.Add((byte)1);
+				byteList.Add(1);
 				byteList.Add((byte)(destMacAddr.Length / 2 + 2));
 			}
 			else
 			{
-				byteList.Add((byte)0);
-				byteList.Add((byte)2);
+				byteList.Add(0);
+				byteList.Add(2);
 			}
 
 			if (srcMACValid)
@@ -220,8 +219,8 @@ namespace PrilaDex
 			}
 			else
 			{
-				byteList.Add((byte)0);
-				byteList.Add((byte)0);
+				byteList.Add(0);
+				byteList.Add(0);
 			}
 
 			if (destMACValid)
@@ -233,7 +232,7 @@ namespace PrilaDex
 			else
 			{
 				byteList.Add(api);
-				byteList.Add((byte)0);
+				byteList.Add(0);
 			}
 
 			m_initiateData = byteList.ToArray();
@@ -254,7 +253,7 @@ namespace PrilaDex
 
 		private void ConnectReqAsync()
 		{
-			int handle = 0;
+			int driverError = 0;
 			StringWriter writer = new StringWriter();
 			XmlTextWriter HWriter = new XmlTextWriter(writer);
 
@@ -269,7 +268,7 @@ namespace PrilaDex
 
 			try
 			{
-				m_Comm.ibhnetpcom3.DPV1Initiate(m_ibhnetHandle, m_busAddr, m_initiateData.Length, ref m_initiateData, ref handle);
+				m_Comm.ibhnetpcom3.DPV1Initiate(m_ibhnetHandle, m_busAddr, m_initiateData.Length, ref m_initiateData, ref driverError);
 			}
 			catch (COMException)
 			{
@@ -299,10 +298,10 @@ namespace PrilaDex
 			HWriter.WriteAttributeString("communicationReference", m_communicationReference);
 
 			String errorString = m_defaultError;
-			if (handle != 0)
+			if (driverError != 0)
 			{
-				byte[] tmpString = BitConverter.GetBytes(handle);
-				errorString = BitConverter.ToString(tmpString, 0, 4).Replace("-", "");
+				byte[] errorBytes = BitConverter.GetBytes(driverError);
+				errorString = BitConverter.ToString(errorBytes, 0, 4).Replace("-", "");
 			}
 
             HWriter.WriteAttributeString("errorCode", errorString);
@@ -344,7 +343,7 @@ namespace PrilaDex
 
 		private void ReadReqAsync()
 		{
-			int handle = 0;
+			int driverError = 0;
 			int errorCode = 0;
 			byte[] data = new byte[240];
 			StringWriter writer = new StringWriter();
@@ -361,7 +360,7 @@ namespace PrilaDex
 
 			try
 			{
-				m_Comm.ibhnetpcom3.DPV1Read(m_ibhnetHandle, m_slot, m_index, m_max_data_length, ref data, ref errorCode, ref handle);
+				m_Comm.ibhnetpcom3.DPV1Read(m_ibhnetHandle, m_slot, m_index, m_max_data_length, ref data, ref errorCode, ref driverError);
 			}
 			catch (COMException)
 			{
@@ -385,12 +384,12 @@ namespace PrilaDex
 
 			HWriter.WriteStartElement("ReadResponse");
 
-			byte[] tmpString = BitConverter.GetBytes(errorCode);
+			byte[] errorBytes = BitConverter.GetBytes(errorCode);
 			String error = m_defaultError;
 			
-			if (tmpString[0] == 0xde)
+			if (errorBytes[0] == 0xde)
 			{
-				error = BitConverter.ToString(tmpString,1,3).Replace("-", "");
+				error = BitConverter.ToString(errorBytes,1,3).Replace("-", "");
 			}
 
 			HWriter.WriteAttributeString("slot", m_slot.ToString());
@@ -442,7 +441,7 @@ namespace PrilaDex
 
 		private void WriteReqAsync()
 		{
-			int handle = 0;
+			int driverError = 0;
 			int errorCode = 0;
 			StringWriter writer = new StringWriter();
 			XmlTextWriter HWriter = new XmlTextWriter(writer);
@@ -458,7 +457,7 @@ namespace PrilaDex
 
 			try
 			{
-				m_Comm.ibhnetpcom3.DPV1Write(m_ibhnetHandle, m_slot, m_index, m_data.Length, m_data, ref errorCode, ref handle);
+				m_Comm.ibhnetpcom3.DPV1Write(m_ibhnetHandle, m_slot, m_index, m_data.Length, m_data, ref errorCode, ref driverError);
 			}
 			catch (COMException)
 			{
@@ -480,11 +479,11 @@ namespace PrilaDex
 				return;
 			}
 
-			byte[] tmpString = BitConverter.GetBytes(errorCode);
+			byte[] errorBytes = BitConverter.GetBytes(errorCode);
 			String error = m_defaultError;
-			if (tmpString[0] == 0xdf)
+			if (errorBytes[0] == 0xdf)
 			{
-				error = BitConverter.ToString(tmpString, 1, 3).Replace("-", "");
+				error = BitConverter.ToString(errorBytes, 1, 3).Replace("-", "");
 			}
 
 			HWriter.WriteStartElement("WriteResponse");

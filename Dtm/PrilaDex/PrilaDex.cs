@@ -12,7 +12,7 @@ using System.Reflection;
 
 namespace PrilaDex
 {
-    [Guid("4E3C8226-BF6B-4E46-B30B-F5C453960061")]
+    [Guid(GUID)]
     [ProgId("PrilaDex")]
     [ClassInterface(ClassInterfaceType.None)]
     [ComVisible(true)]
@@ -581,21 +581,20 @@ namespace PrilaDex
             MemoryStream fs = new MemoryStream(ddata);
             BinaryFormatter bf = new BinaryFormatter();
             bf.Binder = new StringOnlyBinder();
-            object newobj = (String)bf.Deserialize(fs);
+            string xmlSettings = (string)bf.Deserialize(fs);
             fs.Close();
 
-            if (newobj != null)
+            if (xmlSettings != null)
             {
-                string xmlSettings = (string)newobj;
                 StringReader sr = new StringReader(xmlSettings);
                 XmlTextReader reader = new XmlTextReader(sr);
                 reader.DtdProcessing = DtdProcessing.Prohibit;
 
                 XmlSerializer serializeInpObj = new XmlSerializer(typeof(DTMSettings));
-                DTMSettings tmp2 = (DTMSettings)serializeInpObj.Deserialize(reader);
-                if (tmp2 != null)
+                DTMSettings settings = (DTMSettings)serializeInpObj.Deserialize(reader);
+                if (settings != null)
                 {
-                    m_settings = tmp2;
+                    m_settings = settings;
                 }
             }
 
