@@ -311,7 +311,7 @@ namespace DPPALinkDTM
 		{
 			XmlDocument doc = new XmlDocument();
 			doc.XmlResolver = null;
-			XmlNode curNode1, curNode2;
+			XmlNode readNode, writeNode;
 			XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
 			nsmgr.AddNamespace("x", "x-schema:FDTProfibusDPV1CommunicationSchema.xml");
 			string NSFDTD="x-schema:FDTDataTypesSchema.xml";
@@ -319,12 +319,12 @@ namespace DPPALinkDTM
 
 			doc.LoadXml(fieldbusFrame);
 
-			curNode1 = doc.SelectSingleNode("x:FDT/x:ReadRequest", nsmgr);
-			curNode2 = doc.SelectSingleNode("x:FDT/x:WriteRequest", nsmgr);
+			readNode = doc.SelectSingleNode("x:FDT/x:ReadRequest", nsmgr);
+			writeNode = doc.SelectSingleNode("x:FDT/x:WriteRequest", nsmgr);
 
-			if(curNode1!=null)
+			if(readNode!=null)
 			{
-				string commReference = curNode1.Attributes["communicationReference"].Value;
+				string commReference = readNode.Attributes["communicationReference"].Value;
 				DPPALinkChildCommunication comm = FindChildFromCommReference(commReference);
 
 				if(comm!=null)
@@ -332,9 +332,9 @@ namespace DPPALinkDTM
 					return comm.TransactionRequest(invokeId, fieldbusFrame);
 				}
 			}
-			else if (curNode2!=null)
+			else if (writeNode!=null)
 			{
-				string commReference = curNode2.Attributes["communicationReference"].Value;
+				string commReference = writeNode.Attributes["communicationReference"].Value;
 				DPPALinkChildCommunication comm = FindChildFromCommReference(commReference);
 				if(comm!=null)
 				{

@@ -130,7 +130,6 @@ namespace DPPALinkDTM
 		{
 			m_userInfo = userInfo;
 			
-			String.Concat("DPPALinkDTM::Config(), userInfo = ", userInfo);
 			m_commState = CommState.configured ;
 			return true;
 		}
@@ -145,7 +144,6 @@ namespace DPPALinkDTM
 		public bool Environment(string systemTag, IFdtContainer container)
 		{
 
-			String.Concat("DPPALinkDTM::Environment(), systemTag = ", systemTag);
 			m_systemTag = systemTag;
 			m_fdtContainer = container;
 
@@ -172,7 +170,6 @@ namespace DPPALinkDTM
 			if(m_fdtContainer != null)
 			{
 				m_schemaPath = m_fdtContainer.GetXmlSchemaPath();
-				String.Concat("GetXmlSchemaPath(): path = ", m_schemaPath);
 			}
  
 			return true;
@@ -271,7 +268,6 @@ namespace DPPALinkDTM
 		/// <returns><c>true</c> if succeeded, otherwise <c>false</c>.</returns>
 		public bool InitNew(string deviceType)
 		{
-			String.Concat("DPPALinkDTM::InitNew(), deviceType = ", deviceType);
 			m_commState = CommState.running ;
 
 
@@ -333,7 +329,6 @@ namespace DPPALinkDTM
 		/// <returns><c>true</c> if succeeded, otherwise <c>false</c>.</returns>
 		public bool PrivateDialogEnabled(bool enabled)
 		{
-			String.Concat("DPPALinkDTM::PrivateDialogEnabled(), enabled = ", enabled);
 			m_dialogEnabled = enabled;
 			return true;
 		}
@@ -368,7 +363,6 @@ namespace DPPALinkDTM
 		/// <returns><c>true</c> if succeeded, otherwise <c>false</c>.</returns>
 		public bool SetLanguage(int languageId)
 		{
-			String.Concat("DPPALinkDTM::SetLanguage(), languageId = ", languageId);
 			m_languageId = languageId;
 			return true;
 		}
@@ -383,7 +377,6 @@ namespace DPPALinkDTM
 		public bool Environment2(string systemTag, IFdtContainer container, string frameInfo)
 		{
 
-			String.Concat("DPPALinkDTM::Environment2(), systemTag = ", systemTag, "frameInfo = ", frameInfo);
 			m_systemTag = systemTag;
 			m_fdtContainer = container;
 
@@ -410,7 +403,6 @@ namespace DPPALinkDTM
 			if(m_fdtContainer != null)
 			{
 				m_schemaPath = m_fdtContainer.GetXmlSchemaPath();
-				String.Concat("GetXmlSchemaPath(): path = ", m_schemaPath);
 			}
  
 			return true;
@@ -781,15 +773,13 @@ namespace DPPALinkDTM
 			MemoryStream buffer = new MemoryStream(objectSerialized);
 			BinaryReader binReader = new BinaryReader(buffer);
 			
-			object obj = ReadSerializedString(binReader);
+			string xmlSettings = ReadSerializedString(binReader);
 			buffer.Close();
 
-			if(obj != null)
+			if(xmlSettings != null)
 			{
 		
-				String o = (String)obj;
-		
-				System.IO.StringReader stringReader = new System.IO.StringReader( o); 
+				System.IO.StringReader stringReader = new System.IO.StringReader( xmlSettings); 
 				XmlTextReader  reader = new XmlTextReader(stringReader );  
 				reader.XmlResolver = null;
 
@@ -852,12 +842,12 @@ namespace DPPALinkDTM
 			buffer.Close();
 
 			
-			IntPtr read = new IntPtr() ;
+			IntPtr written = new IntPtr() ;
 
 			byte[] lengthBuf;
 			lengthBuf = System.BitConverter.GetBytes(objectSerialized.Length);
-			pstm.Write(lengthBuf, lengthBuf.Length, read);
-			pstm.Write(objectSerialized, objectSerialized.Length, read);
+			pstm.Write(lengthBuf, lengthBuf.Length, written);
+			pstm.Write(objectSerialized, objectSerialized.Length, written);
 			
 			return ;
 		}

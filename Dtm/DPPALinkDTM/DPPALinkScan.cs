@@ -37,13 +37,12 @@ namespace DPPALinkDTM
 
             StringWriter sw = new StringWriter();
             XmlTextWriter w = new XmlTextWriter(sw);
-            string ns = m_fdtns;
 
             w.Formatting = Formatting.Indented;
             w.WriteStartDocument();
             w.WriteStartElement("FDT");
             w.WriteAttributeString("xmlns", "x-schema:FDTProfibusDPV1CommunicationSchema.xml");
-            w.WriteAttributeString("xmlns", "fdt", null, ns);
+            w.WriteAttributeString("xmlns", "fdt", null, m_fdtns);
             w.WriteStartElement("ConnectRequest");
             w.WriteAttributeString("api", "0");
             w.WriteAttributeString("busAddress", m_parent.BusAddr);
@@ -60,13 +59,12 @@ namespace DPPALinkDTM
         {
             StringWriter sw = new StringWriter();
             XmlTextWriter w = new XmlTextWriter(sw);
-            string ns = m_fdtns;
 
             w.Formatting = Formatting.Indented;
             w.WriteStartDocument();
             w.WriteStartElement("FDT");
             w.WriteAttributeString("xmlns", "x-schema:FDTProfibusDPV1CommunicationSchema.xml");
-            w.WriteAttributeString("xmlns", "fdt", null, ns);
+            w.WriteAttributeString("xmlns", "fdt", null, m_fdtns);
             w.WriteStartElement("ReadRequest");
             w.WriteAttributeString("slot", slot.ToString());
             w.WriteAttributeString("index", index.ToString());
@@ -219,13 +217,12 @@ namespace DPPALinkDTM
             // disconnect
             StringWriter sw = new StringWriter();
             XmlTextWriter w = new XmlTextWriter(sw);
-            string ns = m_fdtns;
 
             w.Formatting = Formatting.Indented;
             w.WriteStartDocument();
             w.WriteStartElement("FDT");
             w.WriteAttributeString("xmlns", "x-schema:FDTProfibusDPV1CommunicationSchema.xml");
-            w.WriteAttributeString("xmlns", "fdt", null, ns);
+            w.WriteAttributeString("xmlns", "fdt", null, m_fdtns);
             w.WriteStartElement("DisconnectRequest");
             w.WriteAttributeString("api", "0");
             w.WriteAttributeString("busAddress", m_parent.BusAddr);
